@@ -49,6 +49,23 @@ public sealed class DiskPetWindow : Window
     /// </summary>
     public int PoseCount => _frameAnimated ? 1 : _frames.Count;
 
+    public DiskPetWindow()
+    {
+        // Borderless, transparent and topmost, and like the OSD it does not take focus when shown.
+        WindowStyle=WindowStyle.None;AllowsTransparency=true;Background=Brushes.Transparent;Topmost=true;ShowInTaskbar=false;ShowActivated=false;ResizeMode=ResizeMode.NoResize;
+        _status.FontSize=12;_status.FontWeight=FontWeights.Bold;_detail.FontSize=10;_detail.Foreground=Brushes.White;
+        // `Update` recolours this shadow, so the bubble always carries a DropShadowEffect.
+        _bubble.Background=new SolidColorBrush(Color.FromArgb(230,8,14,24));_bubble.BorderThickness=new Thickness(1);_bubble.CornerRadius=new CornerRadius(12);_bubble.Padding=new Thickness(10,5,10,5);_bubble.HorizontalAlignment=HorizontalAlignment.Center;
+        _bubble.Effect=new DropShadowEffect{BlurRadius=14,Opacity=.35,ShadowDepth=0};_bubble.Child=new StackPanel{Children={_status,_detail}};
+        // The transforms pivot on the sprite's foot, so breathing and sway keep it standing.
+        _sprite.Stretch=Stretch.Uniform;_sprite.RenderTransformOrigin=new Point(.5,1);_sprite.RenderTransform=new TransformGroup{Children={_breath,_sway,_hover}};
+        Content=new StackPanel{VerticalAlignment=VerticalAlignment.Bottom,Children={_bubble,_sprite}};
+        _animation.Interval=TimeSpan.FromMilliseconds(100);
+        _animation.Tick+=OnAnimationTick;_motionTimer.Tick+=OnMotionTick;
+        MouseLeftButtonDown+=OnPetMouseLeftButtonDown;MouseRightButtonUp+=OnPetMouseRightButtonUp;Loaded+=OnLoaded;IsVisibleChanged+=OnIsVisibleChanged;
+        _scale=1;SetCharacter(Character);
+    }
+
     public void SetCharacter(string character)
     {
         character=string.IsNullOrWhiteSpace(character)?"PixelRobot":character;

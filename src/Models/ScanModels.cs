@@ -73,3 +73,20 @@ public sealed record DuplicateGroup(string Hash, long FileSize, IReadOnlyList<Du
     public long RecoverableBytes => FileSize * Math.Max(0, Files.Count - 1);
     public string Title => $"{Files.Count} copies • {DiskText.Bytes(FileSize)} each • {DiskText.Bytes(RecoverableBytes)} recoverable";
 }
+
+public sealed record OperationResult(bool Success, string Title, string Message, long Bytes, int Count);
+
+public static class DiskText
+{
+    /// <summary>
+    /// Steps by 1024 up to TB with one optional decimal: 0 gives "0 B", 1536 gives "1.5 KB" and
+    /// 262,144,000 gives "250 MB".
+    /// </summary>
+    public static string Bytes(long bytes)
+    {
+        string[] units = ["B", "KB", "MB", "GB", "TB"];
+        double value = bytes; var unit = 0;
+        while (Math.Abs(value) >= 1024 && unit < units.Length - 1) { value /= 1024; unit++; }
+        return $"{value:0.#} {units[unit]}";
+    }
+}

@@ -14,7 +14,7 @@ namespace DiskForgeUltimate;
 public sealed class RadialGauge : UserControl
 {
     private const double Diameter = 140, Radius = 58, StartAngle = 135, FullSweep = 270;
-    private readonly Path _arc = new() { StrokeThickness = 10, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, Stroke = new SolidColorBrush(Color.FromRgb(45,226,230)) };
+    private readonly Path _arc = Ring(new SolidColorBrush(Color.FromRgb(45,226,230)));
     private readonly TextBlock _value = new() { FontSize = 26, FontWeight = FontWeights.Bold, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
     private readonly TextBlock _label = new() { FontSize = 12, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(138,155,176)), HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0,4,0,0) };
     private readonly TextBlock _detail = new() { FontSize = 11, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
@@ -23,7 +23,8 @@ public sealed class RadialGauge : UserControl
 
     public RadialGauge()
     {
-        var track = new Path { StrokeThickness = 10, Stroke = new SolidColorBrush(Color.FromRgb(31,46,66)), Data = Arc(FullSweep), StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
+        var track = Ring(new SolidColorBrush(Color.FromRgb(31,46,66)));
+        track.Data = Arc(FullSweep);
         Content = new StackPanel { Margin = new Thickness(8), Children = { new Grid { Width = Diameter, Height = Diameter, Children = { track, _arc, _value } }, _label, _detail } };
         Redraw();
     }
@@ -31,7 +32,7 @@ public sealed class RadialGauge : UserControl
     /// <summary>
     /// Clamped to 0–100; 50 draws half of the track.
     /// </summary>
-    public double Value { get => _gaugeValue; set { _gaugeValue = double.IsNaN(value) ? 0 : Math.Clamp(value, 0, 100); Redraw(); } }
+    public double Value { get => _gaugeValue; set { _gaugeValue = Math.Clamp(value, 0, 100); Redraw(); } }
     /// <summary>
     /// Empty text shows Value as a whole percent instead.
     /// </summary>
@@ -45,6 +46,8 @@ public sealed class RadialGauge : UserControl
         _arc.Data = Arc(FullSweep * _gaugeValue / 100);
         _value.Text = _valueText.Length > 0 ? _valueText : $"{_gaugeValue:0}%";
     }
+
+    private static Path Ring(Brush stroke) => new() { StrokeThickness = 10, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, Stroke = stroke };
 
     /// <summary>
     /// Angles run clockwise from the right, so the track starts at the lower left (135°) and ends

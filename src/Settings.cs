@@ -41,7 +41,8 @@ public static class SettingsStore
 
     public static void Save(DiskForgePreferences prefs)
     {
-        try { Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!); File.WriteAllText(FilePath, JsonSerializer.Serialize(prefs, Options)); }
+        var path = FilePath;
+        try { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, JsonSerializer.Serialize(prefs, Options)); }
         catch { }
     }
 }

@@ -195,10 +195,10 @@ public partial class MainWindow : Window
         if (p is null) { HealthGauge.Value = 0; HealthGauge.ValueText = "N/A"; HealthGauge.Detail = "Run as Administrator for sensors"; TemperatureGauge.Value = 0; TemperatureGauge.ValueText = "N/A"; TemperatureGauge.Detail = "Sensor unavailable"; HealthSummaryText.Text = "Physical health telemetry unavailable. Logical capacity remains accurate."; }
         else
         {
-            // Maps the health text to a score: text containing "Healthy" scores 100, "Warning"
-            // scores 60 and anything else 25. This gives GOOD, WARN or CHECK, since the labels
-            // break at 90 and 50.
-            var health = p.HealthStatus.Contains("Healthy", StringComparison.OrdinalIgnoreCase) ? 100 : p.HealthStatus.Contains("Warning", StringComparison.OrdinalIgnoreCase) ? 60 : 25;
+            // Maps the health text to a score: exactly "Healthy" scores 100 (so "Unhealthy" does
+            // not), text containing "Warning" scores 60 and anything else 25. This gives GOOD, WARN
+            // or CHECK, since the labels break at 90 and 50.
+            var health = p.HealthStatus.Equals("Healthy", StringComparison.OrdinalIgnoreCase) ? 100 : p.HealthStatus.Contains("Warning", StringComparison.OrdinalIgnoreCase) ? 60 : 25;
             HealthGauge.Value = health; HealthGauge.ValueText = health >= 90 ? "GOOD" : health >= 50 ? "WARN" : "CHECK"; HealthGauge.Detail = p.FriendlyName;
             HealthGauge.Accent = new SolidColorBrush((Color)ColorConverter.ConvertFromString(health >= 90 ? "#66F2B5" : health >= 50 ? "#FFB454" : "#FF557A"));
             // The gauge value is clamped to 0–100 while the text shows the real reading; colour
@@ -291,7 +291,9 @@ public partial class MainWindow : Window
     private async void AutoCleanNow_Click(object sender, RoutedEventArgs e)
     {
         // A manual run also starts the automatic cooldown and clears any pressure streak, so the
-        // timer does not fire a second clean right after it.
+        // timer does not fire a second clean right after it. While another operation runs,
+        // RunBusy would skip the clean, so the click is ignored before the cooldown starts.
+        if (_busy) return;
         _lastAutoClean = DateTime.UtcNow;
         _pressureStarted = null;
         await RunAutoSafeCleanAsync(false);

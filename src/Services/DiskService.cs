@@ -215,9 +215,10 @@ public sealed class DiskService
             // The write rate comes from the requested size. For example, 64 MB written in 0.5 s
             // gives 128 MB/s, with WriteThrough so timing includes the device write.
             var write=megabytes/sw.Elapsed.TotalSeconds;
-            sw.Restart(); long read=0; await using(var s=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,buffer.Length,FileOptions.SequentialScan|FileOptions.Asynchronous)) while(true){var n=await s.ReadAsync(buffer);if(n<=0)break;read+=n;} sw.Stop();
-            // The read rate uses the bytes actually read, converted to MiB, over the elapsed read
-            // time.
+            sw.Restart(); long read=0; await using(var s=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read,0,(FileOptions)0x20000000|FileOptions.Asynchronous)) while(true){var n=await s.ReadAsync(buffer);if(n<=0)break;read+=n;} sw.Stop();
+            // The read opens with 0x20000000 (FILE_FLAG_NO_BUFFERING) and no stream buffer, so it
+            // bypasses the file cache that the write just filled and the rate measures the drive;
+            // it uses the bytes actually read, converted to MiB, over the elapsed read time.
             var readRate=read/1024.0/1024.0/sw.Elapsed.TotalSeconds;
             return new(true,"Drive Benchmark",$"Temporary {megabytes} MB test: {write:0} MB/s write • {readRate:0} MB/s read. Test file removed.",0,0);
         }
@@ -273,9 +274,9 @@ public sealed class DiskService
     private static async Task<string> RunCaptureAsync(string file,IEnumerable<string> args)
     {
         var psi=new ProcessStartInfo(file){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true}; foreach(var a in args)psi.ArgumentList.Add(a);
-        // Returns an empty string when no process starts; otherwise stdout and stderr are joined
-        // with a newline and trimmed.
-        using var process=Process.Start(psi); if(process==null)return ""; var stdout=await process.StandardOutput.ReadToEndAsync(); var stderr=await process.StandardError.ReadToEndAsync(); await process.WaitForExitAsync(); return(stdout+Environment.NewLine+stderr).Trim();
+        // Returns an empty string when no process starts; otherwise stdout and stderr, read
+        // together so neither pipe fills and stalls the tool, are joined with a newline and trimmed.
+        using var process=Process.Start(psi); if(process==null)return ""; var stderrTask=process.StandardError.ReadToEndAsync(); var stdout=await process.StandardOutput.ReadToEndAsync(); var stderr=await stderrTask; await process.WaitForExitAsync(); return(stdout+Environment.NewLine+stderr).Trim();
     }
     private static async Task<OperationResult> PowerShellReport(string title,string script)
     {

@@ -545,7 +545,7 @@ public partial class MainWindow : Window
         AnalyzerPage.Visibility = i == 2 ? Visibility.Visible : Visibility.Collapsed;
         DrivesPage.Visibility = i == 3 ? Visibility.Visible : Visibility.Collapsed;
         SettingsPage.Visibility = i == 4 ? Visibility.Visible : Visibility.Collapsed;
-        (string T, string S) = i switch
+        (string title, string subtitle) = i switch
         {
             1 => ("SAFE CLEANUP", "Previewable cache and temporary-file recovery"),
             2 => ("STORAGE ANALYZER", "Large files and content-verified duplicates"),
@@ -553,7 +553,7 @@ public partial class MainWindow : Window
             4 => ("AUTOMATION & SETTINGS", "Automatic SAFE cleaning, startup, OSD and Resource Pet"),
             _ => ("COMMAND CENTER", "Live storage capacity, health and recovery opportunities")
         };
-        PageTitle.Text = T; PageSubtitle.Text = S;
+        PageTitle.Text = title; PageSubtitle.Text = subtitle;
         Button[] nav = { NavOverview, NavCleanup, NavAnalyzer, NavDrives, NavSettings };
         foreach (var b in nav) { b.Background = Brushes.Transparent; b.Foreground = FindResource("MutedBrush") as Brush; }
         // Every button is reset to muted first, then only the current one is highlighted.

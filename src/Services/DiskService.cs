@@ -232,7 +232,7 @@ public sealed class DiskService
     private static IEnumerable<(string Category,string Path,string Description,string Risk)> CleanupPaths()
     {
         string local=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),windows=Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        return new List<(string,string,string,string)>{("User temporary files",System.IO.Path.GetTempPath(),"Temporary application files. Locked files are skipped.","SAFE"),("Windows temporary files",System.IO.Path.Combine(windows,"Temp"),"Windows temporary residue. Administrator access may be required.","SAFE"),("Windows crash dumps",System.IO.Path.Combine(local,"CrashDumps"),"Application crash dumps used mainly for debugging.","SAFE"),("DirectX shader cache",System.IO.Path.Combine(local,"D3DSCache"),"Compiled shaders; games rebuild them when needed.","SAFE"),("NVIDIA DX cache",System.IO.Path.Combine(local,"NVIDIA","DXCache"),"NVIDIA DirectX shaders; first launch may be slower after cleaning.","SAFE"),("NVIDIA GL cache",System.IO.Path.Combine(local,"NVIDIA","GLCache"),"NVIDIA OpenGL shaders; applications regenerate them.","SAFE"),("Windows thumbnails",System.IO.Path.Combine(local,"Microsoft","Windows","Explorer"),"Thumbnail databases. Explorer recreates them.","REVIEW"),("Windows error reports",System.IO.Path.Combine(local,"Microsoft","Windows","WER"),"Queued and archived Windows error reports.","SAFE")}.Where(x=>Directory.Exists(x.Item2)).Select(x=>(x.Item1,x.Item2,x.Item3,x.Item4));
+        return new List<(string Category,string Path,string Description,string Risk)>{("User temporary files",System.IO.Path.GetTempPath(),"Temporary application files. Locked files are skipped.","SAFE"),("Windows temporary files",System.IO.Path.Combine(windows,"Temp"),"Windows temporary residue. Administrator access may be required.","SAFE"),("Windows crash dumps",System.IO.Path.Combine(local,"CrashDumps"),"Application crash dumps used mainly for debugging.","SAFE"),("DirectX shader cache",System.IO.Path.Combine(local,"D3DSCache"),"Compiled shaders; games rebuild them when needed.","SAFE"),("NVIDIA DX cache",System.IO.Path.Combine(local,"NVIDIA","DXCache"),"NVIDIA DirectX shaders; first launch may be slower after cleaning.","SAFE"),("NVIDIA GL cache",System.IO.Path.Combine(local,"NVIDIA","GLCache"),"NVIDIA OpenGL shaders; applications regenerate them.","SAFE"),("Windows thumbnails",System.IO.Path.Combine(local,"Microsoft","Windows","Explorer"),"Thumbnail databases. Explorer recreates them.","REVIEW"),("Windows error reports",System.IO.Path.Combine(local,"Microsoft","Windows","WER"),"Queued and archived Windows error reports.","SAFE")}.Where(x=>Directory.Exists(x.Path));
     }
 
     private static (long Bytes,int Count) Measure(string root,CancellationToken token)
@@ -291,11 +291,11 @@ public sealed class DiskService
     /// <summary>
     /// A missing or JSON-null property returns the fallback, such as "Unknown" for health.
     /// </summary>
-    private static string Text(JsonElement e,string n,string f="") => e.TryGetProperty(n,out var v)&&v.ValueKind!=JsonValueKind.Null?v.ToString():f;
-    private static long Long(JsonElement e,string n) => e.TryGetProperty(n,out var v)&&v.TryGetInt64(out var x)?x:0;
+    private static string Text(JsonElement e,string name,string fallback="") => e.TryGetProperty(name,out var v)&&v.ValueKind!=JsonValueKind.Null?v.ToString():fallback;
+    private static long Long(JsonElement e,string name) => e.TryGetProperty(name,out var v)&&v.TryGetInt64(out var x)?x:0;
     /// <summary>
     /// Returns null unless the value is a JSON number, so a null temperature or wear stays null
     /// instead of becoming zero.
     /// </summary>
-    private static double? Number(JsonElement e,string n) => e.TryGetProperty(n,out var v)&&v.ValueKind==JsonValueKind.Number&&v.TryGetDouble(out var x)?x:null;
+    private static double? Number(JsonElement e,string name) => e.TryGetProperty(name,out var v)&&v.ValueKind==JsonValueKind.Number&&v.TryGetDouble(out var x)?x:null;
 }

@@ -7,9 +7,8 @@
  * for cancellation. DiskOsdWindow only shows DriveSnapshot and PhysicalDiskSnapshot values that it
  * is given.
  */
-using System.Diagnostics; using System.IO; using System.Linq; using System.Runtime.InteropServices; using System.Security.Cryptography;
-using System.Text; using System.Text.Json; using System.Windows; using System.Windows.Media; using System.Windows.Controls; using System.Windows.Threading; using Microsoft.Win32;
-using DiskForgeUltimate;
+using System.IO; using System.Linq;
+using System.Text.Json; using System.Windows; using System.Windows.Media; using System.Windows.Controls;
 using DiskForgeUltimate.Models;
 using DiskForgeUltimate.Services;
 

@@ -175,10 +175,9 @@ public sealed class DiskPetWindow : Window
             case 4:duration*=1.2;drift=teddy?4:6;rise=-2;angle*=1.35;break;
         }
         var ts=TimeSpan.FromSeconds(duration);
-        var ease=new SineEase();
         // `BeginAnimation` replaces the running animation on each property. Each one auto-reverses
         // forever.
-        _breath.BeginAnimation(ScaleTransform.ScaleXProperty,new DoubleAnimation(1,scaleX,ts){AutoReverse=true,RepeatBehavior=RepeatBehavior.Forever,EasingFunction=ease});
+        _breath.BeginAnimation(ScaleTransform.ScaleXProperty,new DoubleAnimation(1,scaleX,ts){AutoReverse=true,RepeatBehavior=RepeatBehavior.Forever,EasingFunction=new SineEase()});
         _breath.BeginAnimation(ScaleTransform.ScaleYProperty,new DoubleAnimation(1,scaleX+.008,ts){AutoReverse=true,RepeatBehavior=RepeatBehavior.Forever,EasingFunction=new SineEase()});
         // Sway, rise and drift use 1.35×, 0.8× and 1.1× the breath duration, so the motions drift
         // in and out of phase.
